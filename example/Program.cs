@@ -1,9 +1,7 @@
 // The host's part on the stand-ins: loads the plug-in as BepInEx does, gives the game its items and plays
 // one level. The argument "multiplayer" plays it as the master client of a Photon room.
 using System;
-using System.IO;
 using System.Linq;
-using BepInEx;
 using Photon.Pun;
 using REPO_All_Shop_Items_in_Level;
 using UnityEngine;
@@ -33,8 +31,8 @@ foreach (var (name, type, value) in items)
     PhotonNetwork.ResourceCache["Items/" + name] = prefab;
     stats.itemDictionary[name] = item;
 }
-string settingsFile = Path.Combine(Paths.ConfigPath, MyPluginInfo.PLUGIN_GUID + ".cfg");
-for (int frame = 0; frame < 10 && !File.ReadAllText(settingsFile).Contains("[Category: "); frame++) PlayerLoop.RunFrame(0.5f);
+// The plug-in looks for the item list every 0.5 s, then writes its item sections.
+PlayerLoop.RunFrame(0.5f);
 
 if (args.Contains("multiplayer"))
 {
@@ -42,7 +40,6 @@ if (args.Contains("multiplayer"))
     PhotonNetwork.IsConnected = PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = true;
 }
 
-Console.WriteLine("-- The level");
 var director = new GameObject("ValuableDirector").AddComponent<ValuableDirector>();
 var propSwitch = new GameObject("Valuable Prop Switch").AddComponent<ValuablePropSwitch>();
 var volumeTypes = (ValuableVolume.Type[])Enum.GetValues(typeof(ValuableVolume.Type));
@@ -57,13 +54,13 @@ for (int i = 0; i < 350; i++)
 director.VolumesAndSwitchSetup();
 PlayerLoop.RunFrame(0.1f);
 
-var placed = Object.Instantiate(items.Select(i => stats.itemDictionary[i.Name].prefab.Prefab).First(), new Vector3(2, 1, 2), Quaternion.identity);
+// An item the game placed.
+Object.Instantiate(stats.itemDictionary[items[0].Name].prefab.Prefab, new Vector3(2, 1, 2), Quaternion.identity);
 var map = new GameObject("Map").AddComponent<Map>();
 foreach (var mapCustom in Object.FindObjectsOfType<MapCustom>()) map.AddCustom(mapCustom);
 PlayerLoop.RunFrame(0.1f);
 
 var extras = Object.FindObjectsOfType<SpawnedItemTracker>().Select(t => t.gameObject).ToList();
-Console.WriteLine("-- The player looks at " + (extras.Count > 0 ? extras[0].name : "nothing"));
 var camera = new GameObject("Player Camera").AddComponent<Camera>();
 if (extras.Count > 0)
 {
@@ -72,7 +69,6 @@ if (extras.Count > 0)
 }
 for (int frame = 0; frame < 3; frame++) PlayerLoop.RunFrame(0.5f);
 
-Console.WriteLine("-- Extraction");
 var extraction = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
 extraction.transform.position = new Vector3(50, 1, -20);
 var room = new GameObject("Extraction Room").AddComponent<RoomVolume>();
@@ -84,7 +80,6 @@ roomBox.size = new Vector3(10, 4, 10);
 if (extras.Count > 1) extras[1].transform.position = extraction.transform.position + new Vector3(1, 0, 1);
 extraction.DestroyAllPhysObjectsInHaulList();
 
-Console.WriteLine("-- Enemies");
 foreach (string name in new[] { "Enemy - Gnome", "Enemy - Boss", "Enemy - Hunter" })
 {
     var enemyParent = new GameObject(name).AddComponent<EnemyParent>();
