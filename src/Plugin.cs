@@ -966,6 +966,8 @@ namespace REPO_All_Shop_Items_in_Level
                 RecordSpawnFailure(item, volume);
                 return false;
             }
+            // Marked as the game's own spawn marks a volume, so the MinItemsPerLevel fill passes it by.
+            volume.gameObject.AddComponent<UsedVolumeTracker>();
             return true;
         }
 
