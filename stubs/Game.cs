@@ -83,11 +83,11 @@ public class ValuablePropSwitch : MonoBehaviour { }
 
 public class ValuableDirector : MonoBehaviour
 {
-    public int volumesSetUp;
+    public int volumeCount;
 
-    // The level's volumes and prop switches are placed by the host; this counts the ones to fill.
+    // The level's volumes and prop switches are placed by the host; this counts the volumes.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void VolumesAndSwitchSetup() => volumesSetUp = FindObjectsOfType<ValuableVolume>().Length;
+    public void VolumesAndSwitchSetup() => volumeCount = FindObjectsOfType<ValuableVolume>().Length;
 
     // Puts one of the game's valuables into the volume.
     [MethodImpl(MethodImplOptions.NoInlining)]

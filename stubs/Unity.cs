@@ -197,9 +197,7 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -330,7 +328,7 @@ namespace UnityEngine
         }
     }
 
-    public class Camera : Behaviour
+    public class Camera : Component
     {
         public float fieldOfView = 60f;
         public float aspect = 16f / 9f;
