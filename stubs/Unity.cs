@@ -50,8 +50,10 @@ namespace UnityEngine
                 go.transform.parent = null;
                 go.DestroyHierarchy();
             }
-            else if (obj is Component c && !(c is Transform))
+            else if (obj is Component c)
             {
+                // A transform goes only with its object, as in Unity.
+                if (c is Transform) return;
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
             }

@@ -62,8 +62,9 @@ namespace REPO_All_Shop_Items_in_Level.Tests
         {
             if (killed) enemy.Enemy.Health.healthCurrent = 0;
             enemy.Despawn();
-            if (Host.Extras().Count == 0) return null;
-            GameObject drop = Assert.Single(Host.Extras());
+            var drops = Host.Extras();
+            if (drops.Count == 0) return null;
+            GameObject drop = Assert.Single(drops);
             var dropped = (Host.ItemOf(drop).itemType, drop.transform.position);
             Object.Destroy(drop);
             return dropped;
