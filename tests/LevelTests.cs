@@ -47,7 +47,8 @@ namespace REPO_All_Shop_Items_in_Level.Tests
 
             Assert.Equal(new[] { 1f, 2f }, extras.Select(e => e.transform.position.x).OrderBy(x => x));
         }
-            [Fact]
+
+        [Fact]
         public void Multiplayer_extras_are_room_objects_that_only_the_master_client_makes_in_a_room()
         {
             Host.Chance(SemiFunc.itemType.drone, 100);
