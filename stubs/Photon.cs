@@ -16,7 +16,7 @@ namespace Photon.Pun
 
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
-            if (!InRoom || !IsMasterClient || !ResourceCache.TryGetValue(prefabName, out GameObject prefab)) return null;
+            if (!ResourceCache.TryGetValue(prefabName, out GameObject prefab)) return null;
             GameObject copy = Object.Instantiate(prefab, position, rotation);
             copy.AddComponent<PhotonView>().InstantiationData = data;
             return copy;
