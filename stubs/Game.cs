@@ -83,11 +83,9 @@ public class ValuablePropSwitch : MonoBehaviour { }
 
 public class ValuableDirector : MonoBehaviour
 {
-    public int volumeCount;
-
-    // The level's volumes and prop switches are placed by the host; this counts the volumes.
+    // The level's volumes and prop switches are placed by the host, so there is nothing left to set up.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void VolumesAndSwitchSetup() => volumeCount = FindObjectsOfType<ValuableVolume>().Length;
+    public void VolumesAndSwitchSetup() { }
 
     // Puts one of the game's valuables into the volume.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,15 +130,9 @@ public class RoomVolumeCheck : MonoBehaviour
 
 public class ExtractionPoint : MonoBehaviour
 {
-    public List<GameObject> haulList = new List<GameObject>();
-
-    // Removes the valuables hauled in.
+    // The game removes the valuables hauled in; the host hauls none, so there is nothing to remove.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DestroyAllPhysObjectsInHaulList()
-    {
-        foreach (GameObject haul in haulList) Destroy(haul);
-        haulList.Clear();
-    }
+    public void DestroyAllPhysObjectsInHaulList() { }
 }
 
 public class EnemyHealth : MonoBehaviour
