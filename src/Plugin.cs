@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace REPO_All_Shop_Items_in_Level
 {
-    [BepInPlugin("REPO_All_Shop_Items_in_Level", "ALL Shop Items spawn in Level", "1.0.0")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, "1.0.0")]
     [BepInProcess("REPO.exe")]
     public class Plugin : BaseUnityPlugin
     {
@@ -129,7 +129,7 @@ namespace REPO_All_Shop_Items_in_Level
             Instance = this;
             Logger = base.Logger;
             Logger.LogInfo("Plugin REPO_All_Shop_Items_in_Level is loaded!");
-            var harmony = new Harmony("REPO_All_Shop_Items_in_Level");
+            var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
             // Patches are active from here, while the config entries are bound only below.
             harmony.PatchAll(typeof(Plugin));
             harmony.PatchAll(typeof(DespawnPatch));
