@@ -346,9 +346,8 @@ namespace REPO_All_Shop_Items_in_Level
             // Targets ValuableDirector.Spawn, falling back to SpawnValuable.
             static MethodBase TargetMethod()
             {
-                MethodInfo method = AccessTools.Method(typeof(ValuableDirector), "Spawn", null, null) ??
-                                    AccessTools.Method(typeof(ValuableDirector), "SpawnValuable", null, null);
-                return method;
+                return AccessTools.Method(typeof(ValuableDirector), "Spawn") ??
+                       AccessTools.Method(typeof(ValuableDirector), "SpawnValuable");
             }
             [HarmonyPrefix]
             static void Prefix(object[] __args)
@@ -417,9 +416,8 @@ namespace REPO_All_Shop_Items_in_Level
                     // category may land in any spare volume.
                     if (!GetRandomShopItem(out Item item)) continue;
                     if (item == null) continue;
-                    var component = (Component)volume;
                     _dbgTried++;
-                    if (SpawnItem(item, component.transform.position, component.transform.rotation) != null) spawnedItems++;
+                    if (SpawnItem(item, volume.transform.position, volume.transform.rotation) != null) spawnedItems++;
                     else RecordSpawnFailure(item, volume);
                 }
             }
@@ -729,12 +727,11 @@ namespace REPO_All_Shop_Items_in_Level
                     // Marks the object as this mod's extra (map hiding and extraction).
                     spawned.AddComponent<SpawnedItemTracker>();
                     AnnounceItem(item, position);
-                    string countKey = item.name;
-                    _dbgSpawnedByItem.TryGetValue(countKey, out int cnt);
+                    _dbgSpawnedByItem.TryGetValue(itemName, out int cnt);
                     // A missing key reads as 0 from TryGetValue.
-                    _dbgSpawnedByItem[countKey] = cnt + 1;
-                    _dbgSpawned.Add(new SpawnRecord { Obj = spawned, Name = countKey, Pos = position });
-                    DebugLog($"[SPAWN OK] {countKey} ({CategoryName((int)item.itemType)}) at {position}");
+                    _dbgSpawnedByItem[itemName] = cnt + 1;
+                    _dbgSpawned.Add(new SpawnRecord { Obj = spawned, Name = itemName, Pos = position });
+                    DebugLog($"[SPAWN OK] {itemName} ({CategoryName((int)item.itemType)}) at {position}");
                 }
                 else
                 {
@@ -878,7 +875,7 @@ namespace REPO_All_Shop_Items_in_Level
         // | cap | min | enemy drops | debug diagnostics
         private static bool HasValuablePropSwitch(ValuableVolume volume)
         {
-            return ((Component)volume).GetComponentInParent<ValuablePropSwitch>() != null;
+            return volume.GetComponentInParent<ValuablePropSwitch>() != null;
         }
 
         // Picks a category that fits the volume's size and wins its chance roll; false (reason in _lastSkipReason) if none does.
@@ -960,8 +957,7 @@ namespace REPO_All_Shop_Items_in_Level
                 return false;
             }
 
-            var component = (Component)volume;
-            if (SpawnItem(item, component.transform.position, component.transform.rotation) == null)
+            if (SpawnItem(item, volume.transform.position, volume.transform.rotation) == null)
             {
                 RecordSpawnFailure(item, volume);
                 return false;
@@ -993,8 +989,7 @@ namespace REPO_All_Shop_Items_in_Level
                 // The weight is 1 / valueMin. Items worth 100 and 400 weigh 0.01 and 0.0025, so
                 // the cheaper one is picked 80% of the time. Without price weighting every item
                 // weighs 1.
-                float val = usePrice ? (1f / Mathf.Max(0.01f, list[i].value.valueMin)) : 1f;
-                w[i] = val;
+                w[i] = usePrice ? (1f / Mathf.Max(0.01f, list[i].value.valueMin)) : 1f;
                 totalW += w[i];
             }
             // A NaN or infinite total falls back to a uniform pick.
@@ -1027,10 +1022,9 @@ namespace REPO_All_Shop_Items_in_Level
         // Skips volumes that were destroyed or deactivated instead of spawning at a stale position.
         private static bool IsVolumeStillValid(ValuableVolume volume)
         {
-            if (volume == null) return false;
-            var c = (Component)volume;
             // Unity's overloaded null check also catches destroyed volumes.
-            return c != null && c.gameObject != null && c.gameObject.activeInHierarchy;
+            if (volume == null) return false;
+            return volume.gameObject != null && volume.gameObject.activeInHierarchy;
         }
 
         // ==== Health pack drops from enemies ====
