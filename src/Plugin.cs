@@ -871,8 +871,6 @@ namespace REPO_All_Shop_Items_in_Level
         }
 
         // ==== Spawn logic ====
-        // One item per candidate volume | shuffled category order | per-item and master on/off | weighted pick
-        // | cap | min | enemy drops | debug diagnostics
         private static bool HasValuablePropSwitch(ValuableVolume volume)
         {
             return volume.GetComponentInParent<ValuablePropSwitch>() != null;
