@@ -377,11 +377,11 @@ namespace REPO_All_Shop_Items_in_Level
             RefreshCachedItemLists();
 
             // Volumes the game did not use may get our items.
-            List<ValuableVolume> allVolumes = Object.FindObjectsOfType<ValuableVolume>()
+            List<ValuableVolume> freeVolumes = Object.FindObjectsOfType<ValuableVolume>()
                 .Where(v => v.gameObject.GetComponent<UsedVolumeTracker>() == null)
                 .Where(v => !HasValuablePropSwitch(v))
                 .ToList();
-            Logger.LogInfo($"Found {allVolumes.Count} volumes | spawn chances: " + string.Join(", ",
+            Logger.LogInfo($"Found {freeVolumes.Count} volumes | spawn chances: " + string.Join(", ",
                 CategorySettingsById.Values.Where(c => c.Chance != null).OrderBy(c => c.Name).Select(c => c.Name + ":" + ChanceLabel(c)).ToArray()));
             Logger.LogInfo("Item pool: " + string.Join(" | ", _cachedByType.OrderBy(kv => kv.Key).Select(kv => $"{CategoryName(kv.Key)}={kv.Value.Count}").ToArray()));
 
@@ -389,7 +389,7 @@ namespace REPO_All_Shop_Items_in_Level
             int minItems = MinItemsPerLevel.Value;
             int spawnedItems = 0;
 
-            foreach (ValuableVolume volume in allVolumes)
+            foreach (ValuableVolume volume in freeVolumes)
             {
                 // A cap of 0 means no cap. Once the cap is reached, the remaining volumes are not
                 // even rolled.
@@ -401,7 +401,7 @@ namespace REPO_All_Shop_Items_in_Level
             if (minItems > 0 && spawnedItems < minItems)
             {
                 DebugLog($"[MIN] only {spawnedItems} spawned, below MinItemsPerLevel={minItems}; filling from unused volumes");
-                List<ValuableVolume> spare = allVolumes.Where(v => v.gameObject.GetComponent<UsedVolumeTracker>() == null).ToList();
+                List<ValuableVolume> spare = freeVolumes.Where(v => v.gameObject.GetComponent<UsedVolumeTracker>() == null).ToList();
                 // Shuffled in place (Fisher-Yates), so the fill does not follow the order
                 // FindObjectsOfType returned.
                 for (int i = spare.Count - 1; i > 0; i--) { int j = UnityEngine.Random.Range(0, i + 1); var tmp = spare[i]; spare[i] = spare[j]; spare[j] = tmp; }
