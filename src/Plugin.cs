@@ -615,8 +615,6 @@ namespace REPO_All_Shop_Items_in_Level
             if (Instance != null) Instance.StartCoroutine(Instance.HideMapIconIfExtra(__instance, mapCustom, __args, attributes, itemName));
         }
 
-        // Extras brought into the extraction point are registered as purchased (StatsManager.ItemPurchase)
-        // and removed from the level. Runs on the master client / in singleplayer.
         private static T FindOnItem<T>(GameObject root) where T : Component
         {
             T c = root.GetComponent<T>();
@@ -625,6 +623,8 @@ namespace REPO_All_Shop_Items_in_Level
             return c != null ? c : root.GetComponentInParent<T>();
         }
 
+        // Extras brought into the extraction point are registered as purchased (StatsManager.ItemPurchase)
+        // and removed from the level. Runs on the master client / in singleplayer.
         [HarmonyPatch(typeof(ExtractionPoint), nameof(ExtractionPoint.DestroyAllPhysObjectsInHaulList))]
         [HarmonyPostfix]
         public static void ExtractionPoint_DestroyAllPhysObjectsInHaulList_Postfix(ExtractionPoint __instance)
