@@ -404,7 +404,7 @@ namespace REPO_All_Shop_Items_in_Level
                 List<ValuableVolume> spare = freeVolumes.Where(v => v.gameObject.GetComponent<UsedVolumeTracker>() == null).ToList();
                 // Shuffled in place (Fisher-Yates), so the fill does not follow the order
                 // FindObjectsOfType returned.
-                for (int i = spare.Count - 1; i > 0; i--) { int j = UnityEngine.Random.Range(0, i + 1); var tmp = spare[i]; spare[i] = spare[j]; spare[j] = tmp; }
+                Shuffle(spare);
                 foreach (ValuableVolume volume in spare)
                 {
                     // MinItemsPerLevel stops the fill first, and MaxItemsPerLevel still caps it.
